@@ -3,7 +3,7 @@
  * several. Hooks that return nothing are passed to every registered interceptor in the order they
  * were added. Hooks that return a value ask each interceptor in turn and stop at the first
  * non-null or true answer, so later interceptors are not called for that entity. With nothing
- * registered, these hooks return null or false.
+ * registered, these hooks return null or false, but OnPrepareStatement keeps the statement.
  */
 namespace NCommet.Modules.Dao
 {
@@ -11,6 +11,7 @@ namespace NCommet.Modules.Dao
 	using System.Collections.Generic;
 	
 	using NHibernate;
+	using NHibernate.SqlCommand;
 	using NHibernate.Type;
 	
 	public class CompositeInterceptor : IInterceptor
@@ -73,28 +74,85 @@ namespace NCommet.Modules.Dao
 			return indexes;
 		}
 		
-		public object Instantiate(Type type, object id)
+		public object Instantiate(string entityName, object id)
 		{
 			object instance = null;
 			foreach (IInterceptor interceptor in interceptors)
 			{
-				instance = interceptor.Instantiate(type, id);
+				instance = interceptor.Instantiate(entityName, id);
 				if (instance != null)
 					break;
 			}
 			return instance;
 		}
 		
-		public object IsUnsaved(object entity)
+		public bool? IsTransient(object entity)
 		{
-			Object unsaved = null;
+			bool? transient = null;
 			foreach (IInterceptor interceptor in interceptors)
 			{
-				unsaved = interceptor.IsUnsaved(entity);
-				if (unsaved != null)
+				transient = interceptor.IsTransient(entity);
+				if (transient != null)
 					break;
 			}
-			return unsaved;
+			return transient;
+		}
+		
+		public string GetEntityName(object entity)
+		{
+			string entityName = null;
+			foreach (IInterceptor interceptor in interceptors)
+			{
+				entityName = interceptor.GetEntityName(entity);
+				if (entityName != null)
+					break;
+			}
+			return entityName;
+		}
+		
+		public object GetEntity(string entityName, object id)
+		{
+			object entity = null;
+			foreach (IInterceptor interceptor in interceptors)
+			{
+				entity = interceptor.GetEntity(entityName, id);
+				if (entity != null)
+					break;
+			}
+			return entity;
+		}
+		
+		/// <summary>
+		/// The first non-null answer is the statement; without one, NHibernate's own stands.
+		/// </summary>
+		public SqlString OnPrepareStatement(SqlString sql)
+		{
+			SqlString prepared = null;
+			foreach (IInterceptor interceptor in interceptors)
+			{
+				prepared = interceptor.OnPrepareStatement(sql);
+				if (prepared != null)
+					break;
+			}
+			return prepared ?? sql;
+		}
+		
+		public void OnCollectionRecreate(object collection, object key)
+		{
+			foreach (IInterceptor interceptor in interceptors)
+				interceptor.OnCollectionRecreate(collection, key);
+		}
+		
+		public void OnCollectionRemove(object collection, object key)
+		{
+			foreach (IInterceptor interceptor in interceptors)
+				interceptor.OnCollectionRemove(collection, key);
+		}
+		
+		public void OnCollectionUpdate(object collection, object key)
+		{
+			foreach (IInterceptor interceptor in interceptors)
+				interceptor.OnCollectionUpdate(collection, key);
 		}
 		
 		public void OnDelete(object entity, object id, object[] state, string[] propertyNames, IType[] types)

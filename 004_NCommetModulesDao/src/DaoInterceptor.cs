@@ -14,6 +14,7 @@ namespace NCommet.Modules.Dao
 	
 	using log4net;
 	using NHibernate;
+	using NHibernate.SqlCommand;
 	using NHibernate.Type;
 	
 	using NCommet.Core;
@@ -57,14 +58,41 @@ namespace NCommet.Modules.Dao
 			return null;
 		}
 		
-		public object Instantiate(Type type, object id)
+		public object Instantiate(string entityName, object id)
 		{
 			return null;
 		}
 		
-		public  object IsUnsaved(object entity)
+		public  bool? IsTransient(object entity)
 		{
 			return null;
+		}
+		
+		public string GetEntityName(object entity)
+		{
+			return null;
+		}
+		
+		public object GetEntity(string entityName, object id)
+		{
+			return null;
+		}
+		
+		public SqlString OnPrepareStatement(SqlString sql)
+		{
+			return sql;
+		}
+		
+		public void OnCollectionRecreate(object collection, object key)
+		{
+		}
+		
+		public void OnCollectionRemove(object collection, object key)
+		{
+		}
+		
+		public void OnCollectionUpdate(object collection, object key)
+		{
 		}
 		
 		public  void OnDelete(object entity, object id, object[] state, string[] propertyNames, IType[] types)

@@ -1,0 +1,1 @@
+<%@ Application Inherits="NCommet.Example.Global" %>

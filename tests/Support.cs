@@ -26,10 +26,13 @@ namespace NCommet.Tests
         public static void Fresh()
         {
             NHibernateSessionManager.Instance.CloseSession();
-            string dir = Path.Combine(Path.GetTempPath(), "ncommet-tests", Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            AppDomain.CurrentDomain.SetData("DataDirectory", dir);
+            AppDomain.CurrentDomain.SetData("DataDirectory", NewFolder());
             Sql(File.ReadAllText("schema.sql"));
+        }
+
+        public static string NewFolder()
+        {
+            return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "ncommet-tests", Guid.NewGuid().ToString("N"))).FullName;
         }
 
         /// <summary>
@@ -72,7 +75,7 @@ namespace NCommet.Tests
 
         public WebApp()
         {
-            string dir = Path.Combine(Path.GetTempPath(), "ncommet-tests", Guid.NewGuid().ToString("N"));
+            string dir = TestDb.NewFolder();
             Directory.CreateDirectory(Path.Combine(dir, "bin"));
             Directory.CreateDirectory(Path.Combine(dir, "App_Data"));
             foreach (string dll in Directory.GetFiles(".", "*.dll"))

@@ -10,6 +10,7 @@ using NCommet.Modules.Authorization;
 using NCommet.Modules.BRE;
 using NCommet.Modules.Dao;
 using NCommet.Modules.DBSorter;
+using NHibernate;
 
 namespace NCommet.Example
 {
@@ -86,9 +87,10 @@ namespace NCommet.Example
                 response.Write("Not attached: " + string.Join("; ", summary) + "\n");
             else
             {
-                NHibernateSessionManager.Instance.GetSession().BeginTransaction();
+                ISession session = NHibernateSessionManager.Instance.GetSession();
+                session.BeginTransaction();
                 parent.Children.Add(child);
-                NHibernateSessionManager.Instance.GetSession().Save(child);
+                session.Save(child);
                 response.Write("Attached " + name + "\n");
             }
         }

@@ -23,10 +23,6 @@ namespace NCommet.Tests
             return TestDb.Sql("SELECT group_concat(SortKey || ':' || coalesce(SortValueStr, SortValueInt, SortValueDate), ' ') FROM (SELECT * FROM ItemIndex WHERE ID = @p0 ORDER BY SortKey)", id) as string;
         }
 
-        /// <summary>
-        /// The indexer's thread stops at a property whose type differs from the catalog's, so
-        /// that case comes last.
-        /// </summary>
         [Fact]
         public void IndexerFollowsSavesAndDeletes()
         {
@@ -41,10 +37,10 @@ namespace NCommet.Tests
             Assert.Equal("1:b 2:0 3:2020-01-02 03:04:05", Index(b.Id));
             Assert.Equal("1 3 2", TestDb.Sql("SELECT group_concat(DataType, ' ') FROM (SELECT * FROM ItemIndexCatalog ORDER BY SortKey)"));
 
-            session.Delete(b);
-            session.Flush();
             TestDb.Sql("UPDATE ItemIndexCatalog SET DataType = @p0 WHERE SortKey = 3", (int)SupportedTypes.Int);
             text.Title = "second";
+            session.Flush();
+            session.Delete(b);
             session.Flush();
             Thread.Sleep(IndexerIdle);
             Assert.Null(Index(b.Id));

@@ -109,9 +109,9 @@ namespace NCommet.Modules.DBSorter
 
 		private void Run()
 		{
-			try
+			while (true)
 			{
-				while (true)
+				try
 				{
 					while (!q.ReadyToDequeue())
 					{
@@ -139,10 +139,10 @@ namespace NCommet.Modules.DBSorter
 						}
 					}
 				}
-			}
-			catch (Exception e)
-			{
-				MyLog.Error("Error", e);
+				catch (Exception e)
+				{
+					MyLog.Error("Error", e);
+				}
 			}
 		}
 

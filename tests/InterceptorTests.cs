@@ -114,6 +114,10 @@ namespace NCommet.Tests
                 Assert.StartsWith("Title=second&Rank=1&", (string)TestDb.Sql("SELECT SerializedData FROM Content"));
 
                 events.Clear();
+                Assert.True(dao.OnFlushDirty(text, text.Id, new object[] { 2, "third", null }, null, new string[] { "Rank", "Title", "SerializedData" }, null));
+                Assert.Equal(new string[] { "saving a" }, events);
+
+                events.Clear();
                 session.Delete(item);
                 session.Flush();
                 Assert.Equal(new string[] { "deleted a" }, events);

@@ -120,9 +120,9 @@ namespace NCommet.Modules.Dao
 			}
 			else if (entity is ContentBase)
 			{
+				NotifyItemSaving(((ContentBase)entity).Container);
 				for (int i=0; i<propertyNames.Length; i++)
 				{
-					NotifyItemSaving(((ContentBase)entity).Container);
 					// Only the SerializedData column is examined, and the loop breaks after it
 					// whether or not the value differed.
 					if (propertyNames[i]=="SerializedData")

@@ -185,15 +185,15 @@ namespace NCommet.Modules.Authorization
                 }
             }
 
-            public AccessLevel Get(int ItemId, string role)
+            public AccessLevel? Get(int ItemId, string role)
             {
                 CacheKey key;
-                AccessLevel result;
+                AccessLevel? result;
 
                 lock(locker)
                 {
                     key = new CacheKey(ItemId, role);
-                    result = ((CacheKey)map[key]).AccessLevel;
+                    result = map.Contains(key) ? ((CacheKey)map[key]).AccessLevel : (AccessLevel?)null;
                     Purge();
 
                     return result;
@@ -257,7 +257,8 @@ namespace NCommet.Modules.Authorization
 
             try
             {
-                if (!cache.Exists(item.Id, role))
+                AccessLevel? cached = cache.Get(item.Id, role);
+                if (cached == null)
                 {
                     log.DebugFormat("GetAccessLevel. Item={0}, role={1}. Asking DB.", item.Id, role);
                     cache.Set(item.Id, role, accessLevel = base.GetAccessLevel(item, role));
@@ -265,7 +266,7 @@ namespace NCommet.Modules.Authorization
                 else
                 {
                     log.DebugFormat("GetAccessLevel. Item={0}, role={1}. Asking Cache.", item.Id, role);
-                    accessLevel = cache.Get(item.Id, role);
+                    accessLevel = cached.Value;
                 }
                 return accessLevel;
             }

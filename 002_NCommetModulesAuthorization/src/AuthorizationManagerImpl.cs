@@ -282,7 +282,7 @@ namespace NCommet.Modules.Authorization
                         cmd.CommandText = "INSERT INTO ItemRole (ItemID, RoleName, AccessLevel) VALUES (@itemID, @roleName, @accessLevel)";
                     }
                     cmd.Parameters.Add("itemID", SqlDbType.Int).Value = item.Id;
-                    cmd.Parameters.Add("roleName", SqlDbType.NVarChar, 255).Value = role;
+                    cmd.Parameters.Add("roleName", SqlDbType.NVarChar, 255).Value = role ?? "";
                     cmd.Parameters.Add("accessLevel", SqlDbType.Int).Value = (int)accessLevel;
                     cmd.ExecuteNonQuery();
 				}
@@ -304,7 +304,7 @@ namespace NCommet.Modules.Authorization
 				{
 					cmd.CommandText = "DELETE FROM ItemRole WHERE ItemID=@itemID AND RoleName=@roleName";
 					cmd.Parameters.Add("itemID", SqlDbType.Int).Value = item.Id;
-					cmd.Parameters.Add("roleName", SqlDbType.NVarChar, 255).Value = role;
+					cmd.Parameters.Add("roleName", SqlDbType.NVarChar, 255).Value = role ?? "";
 					
                     cmd.ExecuteNonQuery();
 				}

@@ -193,7 +193,7 @@ namespace NCommet.Modules.Authorization
                 lock(locker)
                 {
                     key = new CacheKey(ItemId, role);
-                    result = map.Contains(key) ? ((CacheKey)map[key]).AccessLevel : (AccessLevel?)null;
+                    result = ((CacheKey?)map[key])?.AccessLevel;
                     Purge();
 
                     return result;

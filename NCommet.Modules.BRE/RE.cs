@@ -32,7 +32,7 @@ namespace NCommet.Modules.BRE
     protected static Boolean Contains(NameValueCollection tbl, String Key, String Value)
     {
       String[] vals;
-      if ( tbl != null && (vals = tbl.GetValues(Key)) != (String[])null )
+      if ( tbl != null && (vals = tbl.GetValues(Key)) != null )
         foreach ( String s in vals )
           if ( s == Value )
             return true;
@@ -154,7 +154,7 @@ namespace NCommet.Modules.BRE
     {
       get
       {
-        if ( ruleDefinitions != (RuleDefinitions)null )
+        if ( ruleDefinitions != null )
           return ruleDefinitions;
         else
         {
@@ -200,18 +200,18 @@ namespace NCommet.Modules.BRE
     }
     public Boolean CanAttach( Item Parent, Item CandidateChild, out ICollection<String> ValidationSummary )
     {
-      if ( Parent == (Item)null )
+      if ( Parent == null )
         throw new ArgumentNullException( "Parent" );
-      if ( CandidateChild == (Item)null )
+      if ( CandidateChild == null )
         throw new ArgumentNullException( "CandidateChild" );
       MyLog.Debug( "------------------------------------------------------" );
       LogStack();
       MyLog.DebugFormat( "Parent : ({0}) {4}::{1} , CandidateChild : ({2}) {5}::{3}",
-          Parent != (Item)null ? Parent.Id : 0,
-          Parent != (Item)null ? ( Parent.ItemType != null ? Parent.ItemType : "null type" ) : "null",
+          Parent != null ? Parent.Id : 0,
+          Parent != null ? ( Parent.ItemType != null ? Parent.ItemType : "null type" ) : "null",
           CandidateChild.Id,
           CandidateChild.ItemType,
-          Parent != (Item)null ? Parent.Name : "null name",
+          Parent != null ? Parent.Name : "null name",
           CandidateChild.Name
           );
 
@@ -231,18 +231,18 @@ namespace NCommet.Modules.BRE
 
     public Boolean CanRemove(Item Parent, Item Child, out ICollection<String> ValidationSummary)
     {
-      if ( Parent == (Item)null )
+      if ( Parent == null )
         throw new ArgumentNullException( "Parent" );
-      if ( Child == (Item)null )
+      if ( Child == null )
         throw new ArgumentNullException( "Child" );
       MyLog.Debug( "------------------------------------------------------" );
       LogStack();
       MyLog.DebugFormat( "Parent : ({0}) {4}::{1} , Child : ({2}) {5}::{3}",
-          Parent != (Item)null ? Parent.Id : 0,
-          Parent != (Item)null ? ( Parent.ItemType != null ? Parent.ItemType : "null type" ) : "null",
+          Parent != null ? Parent.Id : 0,
+          Parent != null ? ( Parent.ItemType != null ? Parent.ItemType : "null type" ) : "null",
           Child.Id,
           Child.ItemType,
-          Parent != (Item)null ? Parent.Name : "null name",
+          Parent != null ? Parent.Name : "null name",
           Child.Name
           );
 
@@ -262,9 +262,9 @@ namespace NCommet.Modules.BRE
 
     public Boolean CanContain(Item Container, ContentBase CandidateContent, out ICollection<String> ValidationSummary)
     {
-      if ( Container == (Item)null )
+      if ( Container == null )
         throw new ArgumentNullException( "Container" );
-      if ( CandidateContent == (ContentBase)null )
+      if ( CandidateContent == null )
         throw new ArgumentNullException( "CandidateContent" );
 
       RECanContainInput input = new RECanContainInput( Container, CandidateContent, MyLog );
@@ -283,9 +283,7 @@ namespace NCommet.Modules.BRE
       RuleEngine engine = new RuleEngine( ruleset, input.GetType() );
       engine.Execute( input );
 
-      List<String> tmpList = input.tbl[Parent.ItemType] == null ? new List<String>() : new List<String>( input.tbl[Parent.ItemType].Split( new Char[] { ',' }, StringSplitOptions.RemoveEmptyEntries ) );
-
-      return tmpList;
+      return input.tbl[Parent.ItemType] == null ? new List<String>() : new List<String>( input.tbl[Parent.ItemType].Split( new Char[] { ',' }, StringSplitOptions.RemoveEmptyEntries ) );
     }
 
     public ICollection<String> GetValidRootItemTypes()
@@ -306,9 +304,7 @@ namespace NCommet.Modules.BRE
       RuleEngine engine = new RuleEngine( ruleset, input.GetType() );
       engine.Execute( input );
 
-      List<String> tmpList = input.tbl[Container.ItemType] == null ? new List<String>() : new List<String>( input.tbl[Container.ItemType].Split( new Char[] { ',' }, StringSplitOptions.RemoveEmptyEntries ) );
-
-      return tmpList;
+      return input.tbl[Container.ItemType] == null ? new List<String>() : new List<String>( input.tbl[Container.ItemType].Split( new Char[] { ',' }, StringSplitOptions.RemoveEmptyEntries ) );
     }
     #endregion
   }

@@ -121,10 +121,10 @@ namespace NCommet.Modules.Authorization
             }
 
             // copy the collected roles to the return value
-            string[] parm = new string[retval.Count];
-            retval.CopyTo(parm, 0);
+            string[] roles = new string[retval.Count];
+            retval.CopyTo(roles, 0);
 
-            return parm;
+            return roles;
         }
 
         /// <summary>

@@ -41,11 +41,11 @@ namespace NCommet.Modules.DBSorter
 
 			MyLog.DebugFormat("Sorting {0} ids using by sortKey {1}", ItemsToSort.Count, Key);
 
-			SupportedTypes? pValue = DBIndexer.GetSupportedTypeFromCatalog(Key);
+			SupportedTypes? catalogType = DBIndexer.GetSupportedTypeFromCatalog(Key);
 			string field = "SortValueStr";
 			
-			if (pValue != null) {
-				switch(pValue.Value) {
+			if (catalogType != null) {
+				switch(catalogType.Value) {
 				case SupportedTypes.Int:
 					field = "SortValueInt";
 					break;

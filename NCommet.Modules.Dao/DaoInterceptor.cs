@@ -135,13 +135,13 @@ namespace NCommet.Modules.Dao
 						{
 							log.DebugFormat("OnFlushDirty ela to xoyme");
 							string serializedData = pi.GetValue(entity, null) as string;
-							string serFromProp = currentState[i] as string;
+							string serFromState = currentState[i] as string;
 							// Example: the snapshot holds an older string and the property now
 							// yields a newer one. The newer string is written into currentState,
 							// and returning true tells NHibernate the state array was changed, so
 							// the update stores the newer value. Equal strings leave the state
 							// untouched and fall through to return false.
-							if (serializedData != serFromProp)
+							if (serializedData != serFromState)
 							{
 								log.DebugFormat("OnFlushDirty will return true");
 								currentState[i] = serializedData;
